@@ -70,6 +70,7 @@ namespace TodoistClient
                 } while (count > 0);
 
                 string val = sb.ToString();
+                webresponse.Close();
 
                 return val;
                 
@@ -92,7 +93,7 @@ namespace TodoistClient
 
                     data = data.Substring(1, data.Length - 2);
 
-                    string[] unparsedprojects = data.Split(new string[] { "}, {" }, StringSplitOptions.None);
+                    string[] unparsedprojects = data.Split(new string[] { "}, {" }, StringSplitOptions.RemoveEmptyEntries);
 
                     List<Project> projects = new List<Project>();
                     foreach (string unparsedproject in unparsedprojects)
@@ -219,7 +220,7 @@ namespace TodoistClient
 
                     data = data.Substring(1, data.Length - 2);
 
-                    string[] unparsedtasks = data.Split(new string[] { "}, {" }, StringSplitOptions.None);
+                    string[] unparsedtasks = data.Split(new string[] { "}, {" }, StringSplitOptions.RemoveEmptyEntries);
 
                     List<TaskItem> taskitems = new List<TaskItem>();
 
@@ -288,7 +289,7 @@ namespace TodoistClient
 
                     data = data.Substring(1, data.Length - 2);
 
-                    string[] unparsedtasks = data.Split(new string[] { "}, {" }, StringSplitOptions.None);
+                    string[] unparsedtasks = data.Split(new string[] { "}, {" }, StringSplitOptions.RemoveEmptyEntries);
 
                     List<TaskItem> tasks = new List<TaskItem>();
 
@@ -346,15 +347,16 @@ namespace TodoistClient
             return null;
         }
 
-        private static string todobaseurl = "https://todoist.com/API/";
+        private static string todobaseurl = Environment.GetEnvironmentVariable("TODOIST_API_URL") ?? "https://todoist.com/API/";
 
         private static string getallprojects = "getProjects?token=[TOKEN]";
         private static string getuncompleteditems = "getUncompletedItems?project_id=[PROJID]&token=[TOKEN]";
         private static string getcompleteditems = "getCompletedItems?project_id=[PROJID]&token=[TOKEN]";
 
         private static string additem = "addItem?content=[CONTENT]&project_id=[PROJID]&priority=[PRIORITY]&token=[TOKEN]";
-        private static string updateitem = "updateItem?id=[ID]&content=[CONTENT]&token=[TOKEN]";
+        private static string updateitem = "updateItem?id=[ID]&content=[CONTENT]&priority=[PRIORITY]&token=[TOKEN]";
         private static string updatecompleted = "completeItems?ids=[[IDS]]&token=[TOKEN]";
+        private static string updateuncompleted = "uncompleteItems?ids=[[IDS]]&token=[TOKEN]";
         private static string deleteitem = "deleteItems?id=[ID]&token=[TOKEN]";
 
         private Uri GetAllProjectsUrl()
@@ -388,7 +390,7 @@ namespace TodoistClient
 
         private Uri GetUpdateCompletedUrl(long id, bool completed)
         {
-            return new Uri(todobaseurl + updatecompleted.Replace("[IDS]", id.ToString()).Replace("[TOKEN]", password).ToString());
+            return new Uri(todobaseurl + (completed ? updatecompleted : updateuncompleted).Replace("[IDS]", id.ToString()).Replace("[TOKEN]", password).ToString());
         }
 
         private bool PasswordSet()
