@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -79,7 +78,7 @@ namespace TodoistClient
             engine.RefreshDataFromService();
 
             projectList.Items.Clear();
-            foreach (Project proj in engine.Projects ?? new List<Project>())
+            foreach (Project proj in engine.Projects)
             {
                 ListViewItem item = projectList.Items.Add(proj.Name);
                 item.BackColor = proj.Color;

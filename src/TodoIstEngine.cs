@@ -25,13 +25,13 @@ namespace TodoistClient
             {
                 _projects = new List<Project>();
 
-                _projects = GetProjects();
+                _projects = GetProjects() ?? new List<Project>();
 
                 foreach (Project proj in _projects)
                 {
                     //get items
-                    proj.Items.AddRange(GetUncompletedItems(proj.ID));
-                    proj.Items.AddRange(GetCompletedItems(proj.ID));
+                    proj.Items.AddRange(GetUncompletedItems(proj.ID) ?? new List<TaskItem>());
+                    proj.Items.AddRange(GetCompletedItems(proj.ID) ?? new List<TaskItem>());
                 }
             }
             catch (Exception err)
@@ -47,6 +47,8 @@ namespace TodoistClient
             {
                 StringBuilder sb = new StringBuilder();
                 byte[] buf = new byte[8192];
+                Decoder decoder = Encoding.UTF8.GetDecoder();
+                char[] chars = new char[Encoding.UTF8.GetMaxCharCount(buf.Length)];
 
                 HttpWebRequest webrequest = (HttpWebRequest)WebRequest.Create(url);
                 HttpWebResponse webresponse = (HttpWebResponse)webrequest.GetResponse();
@@ -63,7 +65,7 @@ namespace TodoistClient
 
                    if (count != 0)
                    {
-                        data = Encoding.ASCII.GetString(buf, 0, count);
+                        data = new string(chars, 0, decoder.GetChars(buf, 0, count, chars, 0));
                         sb.Append(data);
                    }
                    

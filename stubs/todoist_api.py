@@ -23,7 +23,7 @@ TASKS = {t["id"]: t for t in [
     dict(content="Send invoice", priority=3, project_id=102, id=204, done=False),
     dict(content="Book travel", priority=1, project_id=102, id=205, done=True),
     dict(content="Check figures", priority=2, project_id=103, id=206, done=False),
-    dict(content="File March", priority=3, project_id=103, id=207, done=True),
+    dict(content="File März", priority=3, project_id=103, id=207, done=True),
 ]}
 NEW_IDS = itertools.count(max(TASKS) + 1)
 
@@ -91,7 +91,7 @@ class Handler(BaseHTTPRequestHandler):
             self.answer(404, "not found: %s" % err)
 
     def answer(self, status, body):
-        data = json.dumps(body).encode()
+        data = json.dumps(body, ensure_ascii=False).encode()
         self.send_response(status)
         self.send_header("Content-Type", "application/json")
         self.send_header("Content-Length", str(len(data)))

@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 using static TodoistClient.Tests.StubServer;
 
@@ -17,7 +18,7 @@ namespace TodoistClient.Tests
             Assert.Equal(new[] { "Inbox", "Work", "--Reports", "Someday" }, engine.Projects.Select(p => p.Name));
             Assert.Equal(new long[] { 101, 102, 103, 104 }, engine.Projects.Select(p => p.ID));
             Assert.Equal(ColorTranslator.FromHtml("#0f9d58"), engine.Projects[2].Color);
-            Assert.Equal(new[] { "Check figures:2:False", "File March:3:True" },
+            Assert.Equal(new[] { "Check figures:2:False", "File März:3:True" },
                 engine.Projects[2].Items.Select(t => $"{t.Content}:{t.Priority}:{t.Completed}"));
             Assert.Empty(engine.Projects[3].Items);
         }
@@ -68,8 +69,11 @@ namespace TodoistClient.Tests
             engine.UpdateItem(206, "Never sent", DateTime.Today, 1);
             engine.UpdateItemChecked(206, true);
             engine.DeleteItem(207);
+            //a failed refresh would stop at the error dialog
+            Assert.True(Task.Run(engine.RefreshDataFromService).Wait(10000));
 
             Assert.Equal(before, Snapshot());
+            Assert.Empty(engine.Projects);
         }
 
         private static string Snapshot()
