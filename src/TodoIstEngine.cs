@@ -105,7 +105,7 @@ namespace TodoistClient
                         Match m = null;
                         Project proj = new Project();
 
-                        r = new Regex(@"""name"":\s+""*(|\w|\s)+""*,");
+                        r = new Regex(@"""name"":\s+""[^""]*"",");
                         m = r.Match(unparsedproject);
 
                         if (m.Success)

@@ -14,7 +14,7 @@ PROJECTS = {p["id"]: p for p in [
     dict(name="Inbox", color="#dd4b39", indent=1, id=101),
     dict(name="Work", color="#4285f4", indent=1, id=102),
     dict(name="Reports", color="#0f9d58", indent=2, id=103),
-    dict(name="Someday", color="#f4b400", indent=1, id=104),
+    dict(name="Someday/maybe", color="#f4b400", indent=1, id=104),
 ]}
 TASKS = {t["id"]: t for t in [
     dict(content="Buy milk", priority=1, project_id=101, id=201, done=False),

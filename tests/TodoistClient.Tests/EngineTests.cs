@@ -15,7 +15,7 @@ namespace TodoistClient.Tests
         {
             TodoIstEngine engine = Refreshed();
 
-            Assert.Equal(new[] { "Inbox", "Work", "--Reports", "Someday" }, engine.Projects.Select(p => p.Name));
+            Assert.Equal(new[] { "Inbox", "Work", "--Reports", "Someday/maybe" }, engine.Projects.Select(p => p.Name));
             Assert.Equal(new long[] { 101, 102, 103, 104 }, engine.Projects.Select(p => p.ID));
             Assert.Equal(ColorTranslator.FromHtml("#0f9d58"), engine.Projects[2].Color);
             Assert.Equal(new[] { "Check figures:2:False", "File März:3:True" },
