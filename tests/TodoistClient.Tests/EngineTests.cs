@@ -60,7 +60,7 @@ namespace TodoistClient.Tests
         }
 
         [Fact]
-        public void WithoutAPasswordNothingIsSent()
+        public async Task WithoutAPasswordNothingIsSent()
         {
             string before = Snapshot();
             TodoIstEngine engine = new TodoIstEngine();
@@ -70,7 +70,8 @@ namespace TodoistClient.Tests
             engine.UpdateItemChecked(206, true);
             engine.DeleteItem(207);
             //a failed refresh would stop at the error dialog
-            Assert.True(Task.Run(engine.RefreshDataFromService).Wait(10000));
+            Task refresh = Task.Run(engine.RefreshDataFromService);
+            Assert.Same(refresh, await Task.WhenAny(refresh, Task.Delay(10000)));
 
             Assert.Equal(before, Snapshot());
             Assert.Empty(engine.Projects);
