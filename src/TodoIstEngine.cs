@@ -300,7 +300,7 @@ namespace TodoistClient
                         //parse out a task into its component data
                         Regex r = null;
                         Match m = null;
-                        TaskItem tititem = new TaskItem();
+                        TaskItem task = new TaskItem();
 
                         r = new Regex(@"""content"":\s+""[^""]*"",");
                         m = r.Match(unparsedtask);
@@ -309,7 +309,7 @@ namespace TodoistClient
                         {
                             string content = unparsedtask.Substring(m.Index, m.Length);
                             content = CleanupData(content.Substring(content.IndexOf(":") + 1));
-                            tititem.Content = content;
+                            task.Content = content;
                         }
 
                         r = new Regex(@"""id"":\s+\d+");
@@ -318,7 +318,7 @@ namespace TodoistClient
                         {
                             string id = unparsedtask.Substring(m.Index, m.Length);
                             id = CleanupData(id.Substring(id.IndexOf(":") + 1));
-                            tititem.ID = long.Parse(id);
+                            task.ID = long.Parse(id);
                         }
 
                         r = new Regex(@"""priority"":\s+\d+,");
@@ -328,12 +328,12 @@ namespace TodoistClient
                         {
                             string priority = unparsedtask.Substring(m.Index, m.Length);
                             priority = CleanupData(priority.Substring(priority.IndexOf(":") + 1));
-                            tititem.Priority = int.Parse(priority);
+                            task.Priority = int.Parse(priority);
                         }
 
-                        tititem.Completed = false;
+                        task.Completed = false;
 
-                        tasks.Add(tititem);
+                        tasks.Add(task);
                     }
 
                     return tasks;
