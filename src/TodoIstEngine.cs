@@ -392,7 +392,7 @@ namespace TodoistClient
 
         private Uri GetUpdateCompletedUrl(long id, bool completed)
         {
-            return new Uri(todobaseurl + (completed ? updatecompleted : updateuncompleted).Replace("[IDS]", id.ToString()).Replace("[TOKEN]", password).ToString());
+            return new Uri(todobaseurl + (completed ? updatecompleted : updateuncompleted).Replace("[IDS]", id.ToString()).Replace("[TOKEN]", password));
         }
 
         private bool PasswordSet()
