@@ -55,8 +55,6 @@ namespace TodoistClient
 
                 Stream s = webresponse.GetResponseStream();
 
-                string data = null;
-
                 int count = 0;
                 
                 do
@@ -65,8 +63,7 @@ namespace TodoistClient
 
                    if (count != 0)
                    {
-                        data = new string(chars, 0, decoder.GetChars(buf, 0, count, chars, 0));
-                        sb.Append(data);
+                        sb.Append(chars, 0, decoder.GetChars(buf, 0, count, chars, 0));
                    }
                    
                 } while (count > 0);
